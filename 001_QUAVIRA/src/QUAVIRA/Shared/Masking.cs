@@ -1,0 +1,48 @@
+using System;
+using System.Collections.Generic;
+using System.Text.RegularExpressions;
+
+namespace QUAVIRA.Shared
+{
+    /// <summary>
+    /// Placeholder helpers: text is swapped out for numbered keys before rewriting and put back
+    /// afterwards.
+    /// </summary>
+    internal static class Masking
+    {
+        public static string Mask(string s, out Dictionary<string,string> table)
+        {
+            var dict = new Dictionary<string, string>();
+            int i = 0;
+            // Each {g|...} opening tag becomes __BP0__, __BP1__, and so on, in order. The trailing
+            // underscores keep __BP1__ from matching inside __BP10__ on unmask.
+            string t = Regex.Replace(s, @"\{g\|[^}]+}", m => {
+                string key = $"__BP{i++}__";
+                dict[key] = m.Value;
+                return key;
+            });
+            table = dict;
+            return t;
+        }
+
+        public static string Unmask(string s, Dictionary<string,string> table)
+        {
+            foreach (var kv in table) s = s.Replace(kv.Key, kv.Value);
+            return s;
+        }
+
+        public static List<(Regex, string)> BuildRules(Dictionary<string, string> map)
+        {
+            var rules = new List<(Regex, string)>();
+            foreach (var kv in map)
+            {
+                var rx = new Regex(@"\b" + Regex.Escape(kv.Key) + @"\b");
+                rules.Add((rx, kv.Value));
+            }
+            // Longest pattern first. Every pattern has the same \b wrapping, so this orders by
+            // escaped key length.
+            rules.Sort((a, b) => b.Item1.ToString().Length.CompareTo(a.Item1.ToString().Length));
+            return rules;
+        }
+    }
+}
