@@ -374,7 +374,7 @@ namespace WW_CanuckEnglish
                 if (string.IsNullOrEmpty(txt)) continue;
 
                 // Braces are masked first so the later passes cannot reach into {g|...} content.
-                // Each pass uses its own key prefix (__BP, __CL, __SK), so the three maps never
+                // Each pass uses its own key prefix (BP, CL, SK), so the three maps never
                 // share a key.
                 txt = MaskBlueprintBraces(txt, out var mapBlueprint);
                 txt = MaskRichTags(txt, out var mapRich);
@@ -396,7 +396,7 @@ namespace WW_CanuckEnglish
 
         /// <summary>
         /// Behaves the same as Masking.Mask. Only the {g|...} opening tag is replaced, for example
-        /// "{g|X}" becomes "__BP0__". Numbering restarts at 0 for every string.
+        /// "{g|X}" becomes "\u001FBP0\u001F". Numbering restarts at 0 for every string.
         /// </summary>
         private static string MaskBlueprintBraces(string s, out Dictionary<string, string> map)
         {
@@ -404,7 +404,7 @@ namespace WW_CanuckEnglish
             int i = 0;
             var t = Regex.Replace(s, @"\{g\|[^}]+}", m =>
             {
-                string key = $"__BP{i++}__";
+                string key = $"\u001FBP{i++}\u001F";
                 dict[key] = m.Value;
                 return key;
             });
@@ -414,8 +414,9 @@ namespace WW_CanuckEnglish
 
         /// <summary>
         /// Replaces Unity rich-text color and align tags, both opening and closing, with numbered
-        /// keys. For example "&lt;color=#FF0000&gt;" becomes "__CL0__", so the "color" rule cannot
-        /// turn it into "&lt;colour=...&gt;".
+        /// keys. For example "&lt;color=#FF0000&gt;" becomes "\u001FCL0\u001F", so the "color" rule
+        /// cannot turn it into "&lt;colour=...&gt;", while a word beside the tag still has its word
+        /// boundary.
         /// </summary>
         private static string MaskRichTags(string s, out Dictionary<string, string> map)
         {
@@ -426,7 +427,7 @@ namespace WW_CanuckEnglish
             var rx = new Regex(@"<\/?(?:color|align)\b[^>]*>", RegexOptions.IgnoreCase);
             var t = rx.Replace(s, m =>
             {
-                string key = $"__CL{i++}__";
+                string key = $"\u001FCL{i++}\u001F";
                 dict[key] = m.Value;
                 return key;
             });
@@ -448,6 +449,8 @@ namespace WW_CanuckEnglish
             {
                 if (s.Contains(tok))
                 {
+                    // Tokens start and end with word characters, and so does the key, so the word
+                    // around a token keeps its boundaries.
                     string key = $"__SK{n++}__";
                     // Ordinal replace of every occurrence at once. All copies share one key and
                     // all come back together.

@@ -14,10 +14,11 @@ namespace QUAVIRA.Shared
         {
             var dict = new Dictionary<string, string>();
             int i = 0;
-            // Each {g|...} opening tag becomes __BP0__, __BP1__, and so on, in order. The trailing
-            // underscores keep __BP1__ from matching inside __BP10__ on unmask.
+            // Each {g|...} opening tag becomes \u001FBP0\u001F, \u001FBP1\u001F, and so on, in order.
+            // The delimiters are not word characters, so a word right beside the tag keeps its word
+            // boundary, and the trailing one keeps BP1 from matching inside BP10 on unmask.
             string t = Regex.Replace(s, @"\{g\|[^}]+}", m => {
-                string key = $"__BP{i++}__";
+                string key = $"\u001FBP{i++}\u001F";
                 dict[key] = m.Value;
                 return key;
             });
