@@ -89,10 +89,8 @@ internal static class Program
         string Label(UnitCustomizationVariation v) =>
             v == null ? "none" : races.First(r => r.Value == v.Race).Key + " " + v.Gender;
         var picks = Enumerable.Range(0, 1000).Select(_ => Label(preset.SelectVariation(unit, null, null))).ToList();
-        foreach (var label in bucket.Variations.Select(Label).Concat(new[] { "none" }).Distinct())
-        {
-            int count = picks.Count(p => p == label);
-            if (count > 0 || label != "none") Console.WriteLine(label + "\t" + count);
-        }
+        foreach (var label in bucket.Variations.Select(Label).Distinct())
+            Console.WriteLine(label + "\t" + picks.Count(p => p == label));
+        if (picks.Contains("none")) Console.WriteLine("none\t" + picks.Count(p => p == "none"));
     }
 }
