@@ -42,7 +42,7 @@ public class SoundBankTests : IClassFixture<SoundBankFolder>
     public SoundBankTests(SoundBankFolder folder)
     {
         this.folder = folder;
-        // Whatever ran before, the mod forgets what it loaded and loads the folder again.
+        // Whatever ran before, the mod unloads what it loaded and loads the folder again.
         Capture(() => new AudioFilePackagesSettings().UnloadBanksChunk());
     }
 

@@ -311,8 +311,8 @@ namespace WokelessWrathSoundBankMod
             [HarmonyPostfix]
             public static void Postfix()
             {
-                // Rescan to catch new/changed files.
-                Main.ClearLoadedByMod();
+                // Unload this mod's banks, then rescan to catch new/changed files.
+                Main.UnloadCustomBanks();
                 Main.ScanAndLoadCustomBanks();
             }
         }
