@@ -74,7 +74,7 @@ public class CanuckEnglishTests
     public void SkipTokensComeBackUnchangedEvenInsideALongerWord()
     {
         Assert.Equal(
-            "valorous Valourous ColorlessRemains_Armor unfulfilled fulfil",
+            "valorous Valorous ColorlessRemains_Armor unfulfilled fulfil",
             Rewrite("valorous Valorous ColorlessRemains_Armor unfulfilled fulfill"));
     }
 }

@@ -324,6 +324,7 @@ namespace WW_CanuckEnglish
             "sublicensed",
             "TotalDefense",
             "unfulfilled",
+            "Valorous",
             "valorous",
             "vigorously",
             "nCanceling",
