@@ -37,11 +37,13 @@ namespace QUAVIRA.Shared
             var rules = new List<(Regex, string)>();
             foreach (var kv in map)
             {
-                var rx = new Regex(@"\b" + Regex.Escape(kv.Key) + @"\b");
+                // Whole term: no word character right before or after it, so a key that starts or
+                // ends with punctuation (such as "Mr.") still matches before a space.
+                var rx = new Regex(@"(?<!\w)" + Regex.Escape(kv.Key) + @"(?!\w)");
                 rules.Add((rx, kv.Value));
             }
-            // Longest pattern first. Every pattern has the same \b wrapping, so this orders by
-            // escaped key length.
+            // Longest pattern first. Every pattern has the same wrapping, so this orders by escaped
+            // key length.
             rules.Sort((a, b) => b.Item1.ToString().Length.CompareTo(a.Item1.ToString().Length));
             return rules;
         }
