@@ -16,7 +16,7 @@ namespace WokelessWrathSoundBankMod
     /// </summary>
     public static class Main
     {
-        private static HarmonyLib.Harmony harmony;
+        private static Harmony harmony;
 
         // Track custom banks this mod loaded
         private static readonly HashSet<string> LoadedByMod = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -104,10 +104,10 @@ namespace WokelessWrathSoundBankMod
         // =============================================================
         private static string GetBanksDir()
         {
-            var dir = Path.Combine(Application.dataPath, BanksSubdir);   // 1) build with Combine
+            var dir = Path.Combine(Application.dataPath, BanksSubdir);
             // Application.dataPath uses '/', so a mixed path like
             // "C:/Game/Data\StreamingAssets\..." becomes all backslashes.
-            dir = dir.Replace("/", "\\");                                 // 2) post-normalize to Windows seps
+            dir = dir.Replace("/", "\\");
             return dir;
         }
 
