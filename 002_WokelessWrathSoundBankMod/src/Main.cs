@@ -197,12 +197,12 @@ namespace WokelessWrathSoundBankMod
             _exclusionsLoaded = true;
 
             // Candidate paths
-            var exeDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "";
+            var dllDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "";
             string[] paths =
             {
-            Path.Combine(banksDir, ExclusionFileName),
-            Path.Combine(exeDir,  ExclusionFileName),
-        };
+                Path.Combine(banksDir, ExclusionFileName),
+                Path.Combine(dllDir, ExclusionFileName),
+            };
 
             foreach (var p in paths)
             {
