@@ -336,7 +336,7 @@ namespace WW_CanuckEnglish
         /// Built once when this class initializes, so later changes to Map are not seen. Must come
         /// after Map in the file because static initializers run in textual order.
         /// </summary>
-        private static readonly List<(Regex, string)> Rules = QUAVIRA.Shared.Masking.BuildRules(Map);
+        private static readonly List<(Regex, string)> Rules = Masking.BuildRules(Map);
 
         /// <summary>
         /// Private field looked up by name. If it is absent, this stays null and Postfix returns
