@@ -102,11 +102,11 @@ namespace WW_RaceGenderDist
             if (firstPick == null) firstPick = weights.Keys.Last();
 
             // cand is lazy, so the requirement and race filters run again here.
-            List<UnitCustomizationVariation> shuffled = cand
+            List<UnitCustomizationVariation> sameRaceAndGender = cand
                 .Where(v => v.Race == firstPick.Race && v.Gender == firstPick.Gender)
                 .ToList();
-            if (shuffled.Count > 1)
-                return shuffled[Random.Range(0, shuffled.Count)];
+            if (sameRaceAndGender.Count > 1)
+                return sameRaceAndGender[Random.Range(0, sameRaceAndGender.Count)];
             return firstPick;
         }
     }
