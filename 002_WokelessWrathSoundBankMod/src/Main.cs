@@ -316,11 +316,5 @@ namespace WokelessWrathSoundBankMod
                 Main.ScanAndLoadCustomBanks();
             }
         }
-
-        /// <summary>
-        /// Forgets every stem without unloading it, so the next scan calls LoadBank again for each
-        /// non-excluded file, including ones loaded before.
-        /// </summary>
-        internal static void ClearLoadedByMod() => LoadedByMod.Clear();
     }
 }
